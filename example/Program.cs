@@ -54,20 +54,6 @@ public static class Program
         return texture;
     }
 
-    /// <summary>
-    /// Reads a texture back through a render texture, since the mod's textures are not readable.
-    /// </summary>
-    private static Color PixelOf(Texture texture, int x, int y)
-    {
-        RenderTexture target = RenderTexture.GetTemporary(texture.width, texture.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
-        Graphics.Blit(texture, target);
-        RenderTexture.active = target;
-        Texture2D copy = new Texture2D(texture.width, texture.height, TextureFormat.RGBA32, false);
-        copy.ReadPixels(new Rect(0f, 0f, texture.width, texture.height), 0, 0);
-        RenderTexture.active = null;
-        return copy.GetPixels()[y * texture.width + x];
-    }
-
     private static Renderer WakePortal()
     {
         Console.WriteLine("-- A portal wakes");
@@ -134,8 +120,10 @@ public static class Program
             glow.GetColor("_Color") + ", its block " + block.GetColor("_Color"));
         stone.GetPropertyBlock(block, 0);
         Texture surface = block.GetTexture("_MainTex");
+        // The mod's textures are not readable, so they are read back the way the mod reads its sources.
+        Color[] pixels = TeltaRia.PortalStoneRunes.ReadTexture(surface, surface.width, surface.height, false).GetPixels();
         Console.WriteLine("stone mask " + block.GetTexture("_EmissiveTex").name + ", surface " + surface.name +
-            ": under the rune " + PixelOf(surface, 1, 4) + ", under black " + PixelOf(surface, 6, 4));
+            ": under the rune " + pixels[4 * 8 + 1] + ", under black " + pixels[4 * 8 + 6]);
         return stone;
     }
 

@@ -138,8 +138,8 @@ namespace UnityEngine
 
         internal override void OnDestroying()
         {
-            // OnDestroy runs on the whole tree before anything is marked destroyed, so the game's
-            // and the mod's handlers still see live objects.
+            // OnDestroy runs on every behaviour of the tree before any GameObject or other component
+            // is destroyed, so the game's and the mod's handlers still see the tree whole.
             foreach (MonoBehaviour behaviour in GetComponentsInChildren<MonoBehaviour>(true))
             {
                 Destroy(behaviour);
