@@ -579,7 +579,7 @@ namespace TeltaRia
                 {
                     // The fork starts from the branch midpoint and bends back toward the opposite
                     // side.
-                    var fork = new Vector2[9]; fork[0] = branch[7];
+                    var fork = new Vector2[9]; fork[0] = branch[8];
                     fork[8] = new Vector2(Mathf.Clamp(fork[0].x - side * 30f, 22f, width - 22f), Math.Max(20f, fork[0].y - 70f));
                     DisplaceBolt(fork, 0, 8, 18f, random);
                     DrawBoltPath(pixels, fork, 0.23f);
