@@ -27,11 +27,11 @@ namespace TeltaRia
         static Hud owner;
         static GameObject original, replacement;
         static Texture2D artwork, outerTexture, vortexTexture, sparkTexture, pulseTexture, tunnelTexture, fogTexture;
-        static Texture2D[] lightningTextures, mistTextures;
+        static Texture2D[] lightningTextures;
         static RectTransform vortex, outerRing;
         static RectTransform[] sparkRects;
         static RawImage pulse, fogImage;
-        static RawImage[] sparks, lightning, wisps, mist, drift, tunnel;
+        static RawImage[] sparks, lightning, wisps, drift, tunnel;
         static float animationTime, nextStorm, nextFogTime, flowTime;
         static float[] appliedBirth, fogNoise, fogMask, fogBolts;
         public static float[] storm;
