@@ -263,36 +263,36 @@ namespace TeltaRia
         {
             // The vortex samples a 140-pixel-radius disc of artwork into a 280 texture; the ring
             // samples 1:1 into 368, with a 184 radius.
-            const int side = 280, inner = 140, outSide = 368, outputInner = 184;
-            var vortexPixels = new Color[side * side];
-            for (int y = 0; y < side; y++)
+            const int vortexSide = 280, vortexRadius = 140, ringSide = 368, ringRadius = 184;
+            var vortexPixels = new Color[vortexSide * vortexSide];
+            for (int y = 0; y < vortexSide; y++)
             {
-                for (int x = 0; x < side; x++)
+                for (int x = 0; x < vortexSide; x++)
                 {
-                    float sx = (x + 0.5f - inner) / inner, sy = (y + 0.5f - inner) / inner;
+                    float sx = (x + 0.5f - vortexRadius) / vortexRadius, sy = (y + 0.5f - vortexRadius) / vortexRadius;
                     // Offsets are in source pixels divided by the artwork size, so the sampled
                     // disc stays round whatever the artwork's aspect.
-                    Color color = source.GetPixelBilinear(CenterX + sx * inner / source.width, CenterY + sy * inner / source.height);
+                    Color color = source.GetPixelBilinear(CenterX + sx * vortexRadius / source.width, CenterY + sy * vortexRadius / source.height);
                     color.a = Feather(Mathf.Sqrt(sx * sx + sy * sy));
-                    vortexPixels[y * side + x] = color;
+                    vortexPixels[y * vortexSide + x] = color;
                 }
             }
-            vortexTexture = MakeTexture(side, vortexPixels, "SolvaVik_VortexMotion");
+            vortexTexture = MakeTexture(vortexSide, vortexPixels, "SolvaVik_VortexMotion");
 
-            var portalRingPixels = new Color[outSide * outSide];
-            for (int y = 0; y < outSide; y++)
+            var portalRingPixels = new Color[ringSide * ringSide];
+            for (int y = 0; y < ringSide; y++)
             {
-                for (int x = 0; x < outSide; x++)
+                for (int x = 0; x < ringSide; x++)
                 {
-                    float sx = x + 0.5f - outputInner, sy = y + 0.5f - outputInner;
+                    float sx = x + 0.5f - ringRadius, sy = y + 0.5f - ringRadius;
                     Color color = source.GetPixelBilinear(CenterX + sx / source.width, CenterY + sy / source.height);
                     // Alpha is the ring band from OuterMask, in source pixels; the centre is
                     // transparent so the vortex layer shows through.
                     color.a = OuterMask(Mathf.Sqrt(sx * sx + sy * sy));
-                    portalRingPixels[y * outSide + x] = color;
+                    portalRingPixels[y * ringSide + x] = color;
                 }
             }
-            outerTexture = MakeTexture(outSide, portalRingPixels, "SolvaVik_ReverseEnergyRing");
+            outerTexture = MakeTexture(ringSide, portalRingPixels, "SolvaVik_ReverseEnergyRing");
 
             lightningTextures = new Texture2D[6];
             for (int variant = 0; variant < lightningTextures.Length; variant++)
@@ -533,10 +533,10 @@ namespace TeltaRia
                     float ex = x - ax - t * vx, ey = y - ay - t * vy;
                     // This is the squared distance to the segment, and the exponentials use it
                     // directly as Gaussians.
-                    float lengthwise = ex * ex + ey * ey;
-                    float core = (float)Math.Exp(-lengthwise / (1.1f + strength * 0.9f));
-                    float glow = (float)Math.Exp(-lengthwise / 24f) * 0.46f;
-                    float halo = (float)Math.Exp(-lengthwise / 100f) * 0.14f;
+                    float distanceSquared = ex * ex + ey * ey;
+                    float core = (float)Math.Exp(-distanceSquared / (1.1f + strength * 0.9f));
+                    float glow = (float)Math.Exp(-distanceSquared / 24f) * 0.46f;
+                    float halo = (float)Math.Exp(-distanceSquared / 100f) * 0.14f;
                     float alpha = Mathf.Clamp01(core + glow + halo) * strength;
                     int index = y * width + x;
                     // Blends by maximum alpha, so overlapping segments and branches never add up
@@ -639,8 +639,8 @@ namespace TeltaRia
         {
             if (age < 0f || age > duration) return 0f;
             float flash = Mathf.Clamp01(age / 0.018f) * (float)Math.Exp(-age * 12f);
-            float rearFlash = echo > 0f && age >= echo ? Mathf.Clamp01((age - echo) / 0.014f) * (float)Math.Exp(-(age - echo) * 18f) * 0.48f : 0f;
-            return Mathf.Clamp01((flash + rearFlash) * 1.35f) * gain;
+            float echoFlash = echo > 0f && age >= echo ? Mathf.Clamp01((age - echo) / 0.014f) * (float)Math.Exp(-(age - echo) * 18f) * 0.48f : 0f;
+            return Mathf.Clamp01((flash + echoFlash) * 1.35f) * gain;
         }
 
         /// <summary>
@@ -761,11 +761,11 @@ namespace TeltaRia
                     if (variant < 0)
                     {
                         float angle = (float)Math.Atan2(v, u);
-                        float attachment = 0.55f + 0.11f * Mathf.Sin(angle * 1.7f);
+                        float arcRadius = 0.55f + 0.11f * Mathf.Sin(angle * 1.7f);
                         // lead fades the arc out beyond about 1.9 rad on either side of 0.1 rad,
                         // so the wisp is a partial crescent.
                         float lead = Mathf.Clamp01(1f - Math.Abs(angle - 0.1f) / 1.9f);
-                        float band = (r - attachment) / 0.045f;
+                        float band = (r - arcRadius) / 0.045f;
                         value = (float)Math.Exp(-band * band) * lead * lead * 0.85f + (float)Math.Exp(-band * band * 0.07f) * lead * 0.12f;
                     }
                     else
@@ -898,13 +898,13 @@ namespace TeltaRia
         {
             float left = (float)Math.Exp(-Math.Pow((nx - 0.13f) / 0.23f, 4.0));
             float right = (float)Math.Exp(-Math.Pow((nx - 0.87f) / 0.23f, 4.0));
-            float valley = (float)Math.Exp(-Math.Pow((ny - 0.7f) / 0.18f, 4.0));
+            float bankBand = (float)Math.Exp(-Math.Pow((ny - 0.7f) / 0.18f, 4.0));
             float gentleValley = FogSmooth((Math.Abs(nx - 0.5f) - 0.245f) / 0.075f);
-            float hold = (float)Math.Exp(-Math.Pow((ny - 0.94f) / 0.145f, 4.0));
+            float bottomBand = (float)Math.Exp(-Math.Pow((ny - 0.94f) / 0.145f, 4.0));
             float freeCentre = FogSmooth((nx - 0.285f) / 0.035f) * FogSmooth((0.715f - nx) / 0.035f)
                              * FogSmooth((ny - 0.795f) / 0.035f) * FogSmooth((0.925f - ny) / 0.025f);
-            return Mathf.Clamp01(Math.Max(left, right) * valley * gentleValley * 0.9f
-                                 + hold * 0.95f) * (1f - 0.88f * freeCentre);
+            return Mathf.Clamp01(Math.Max(left, right) * bankBand * gentleValley * 0.9f
+                                 + bottomBand * 0.95f) * (1f - 0.88f * freeCentre);
         }
 
         public static void PrepareFogData()
