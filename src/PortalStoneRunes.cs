@@ -307,7 +307,7 @@ namespace TeltaRia
                 return false;
             }
             // Example: #044DFF gives r=4/255≈0.0157, g=77/255≈0.302, b=1.
-            color = new Color(((rgb >> 16) & 255) / 255.0000f, ((rgb >> 8) & 255) / 255.0000f, (rgb & 255) / 255.0000f, 1f);
+            color = new Color(((rgb >> 16) & 255) / 255f, ((rgb >> 8) & 255) / 255f, (rgb & 255) / 255f, 1f);
             return true;
         }
 
