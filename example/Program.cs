@@ -1,5 +1,5 @@
 // The host's part: loads SolvaVik.dll as the mod loader does, then plays the game on the stand-ins
-// so that each job happens, and prints what changed. Run it in the game folder (the current
+// so that every part of the mod runs, and prints what changed. Run it in the game folder (the current
 // directory), where BepInEx/config is.
 using System;
 using System.IO;

@@ -35,7 +35,7 @@ namespace TeltaRia
         static float animationTime, nextStorm, nextFogTime, flowTime;
         static float[] appliedBirth, fogNoise, fogMask, fogBolts;
         public static float[] storm;
-        public static UnityEngine.Color32[] fogPixels;
+        public static Color32[] fogPixels;
         public const int FogWidth = 240, FogHeight = 135;
         static Texture2D wispTexture;
         static bool travelWasActive;
